@@ -148,33 +148,35 @@ public class ProgramTests : IDisposable {
             helper.StandardInput.WriteLine(line);
             Thread.Sleep(300);
         }
-        void Press(string down, string up) {
-            Shell("xdotool " + down + "; sleep 0.15; xdotool " + up + "; sleep 0.15");
-        }
         string Next() {
             Task<string?> line = helper.StandardOutput.ReadLineAsync();
             Assert.True(line.Wait(10000), "no output");
             return line.Result!;
         }
+        void Expect(string xdotool, string line) {
+            Shell("xdotool " + xdotool);
+            Assert.Equal(line, Next());
+        }
         // The default talk key is the middle mouse button.
-        Press("mousedown 2", "mouseup 2");
-        Assert.Equal(new[] { "1", "0" }, new[] { Next(), Next() });
+        Expect("mousedown 2", "1");
+        Expect("mouseup 2", "0");
         Say("b 65");
-        Press("keydown a", "keyup a");
-        Assert.Equal(new[] { "1", "0" }, new[] { Next(), Next() });
+        Expect("keydown a", "1");
+        Expect("keyup a", "0");
         Say("66");
         Say("c 67");
-        Press("keydown c", "keyup c");
-        Press("keydown b", "keyup b");
-        Assert.Equal(new[] { "c", "1", "0" }, new[] { Next(), Next(), Next() });
+        Expect("keydown c", "c");
+        Shell("xdotool keyup c");
+        Expect("keydown b", "1");
+        Expect("keyup b", "0");
         // "c 0" and a second key equal to the talk key print nothing; bad lines change nothing.
         Say("c 0");
-        Press("keydown c", "keyup c");
+        Shell("xdotool keydown c; sleep 0.15; xdotool keyup c");
         Say("c 66");
         Say("b 300");
         Say("talk");
-        Press("keydown b", "keyup b");
-        Assert.Equal(new[] { "1", "0" }, new[] { Next(), Next() });
+        Expect("keydown b", "1");
+        Expect("keyup b", "0");
         helper.StandardInput.Close();
         Assert.True(helper.WaitForExit(10000));
         Assert.Equal(0, helper.ExitCode);
