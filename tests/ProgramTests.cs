@@ -80,8 +80,8 @@ public class ProgramTests : IDisposable {
         Directory.CreateDirectory(DefaultRoot);
         File.WriteAllText(Path.Combine(DefaultRoot, "notes.txt"), "");
         Assert.Equal("目标目录已有其他文件，不能覆盖", Run(Setup, "--install", "--accept-agreement").failure);
-        Directory.Delete(DefaultRoot, true);
-
+        // An empty folder is taken as the target.
+        File.Delete(Path.Combine(DefaultRoot, "notes.txt"));
         Assert.NotNull(Run(Setup, "--install", "--accept-agreement").failure);
         foreach (string file in new[] { ".armored-staff-install", "ArmoredStaff.exe", "Uninstall.exe", "resources/app/src/server.mjs", "resources/app/desktop/PttHelper.exe", "安装协议.txt" })
             Assert.True(File.Exists(Path.Combine(DefaultRoot, file)), file);

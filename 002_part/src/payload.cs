@@ -56,7 +56,10 @@ private static void ShowAgreement(IWin32Window owner) {
     form.Controls.Add(close);
     form.AcceptButton = close;
     form.CancelButton = close;
-    form.ShowDialog(owner);
+    using (form.Font)
+    using (form) {
+        form.ShowDialog(owner);
+    }
 }
 /// <summary>
 /// The update public key is the one allowed .pem file; every other path part is checked against
@@ -107,14 +110,14 @@ static bool AppIsRunning(){return Process.GetProcessesByName("ArmoredStaff").Len
 /// </summary>
 static void CloseRunningApp(){if(!AppIsRunning())return;foreach(Process process in Process.GetProcessesByName("ArmoredStaff")){try{if(process.MainWindowHandle!=IntPtr.Zero)process.CloseMainWindow();}catch{}}DateTime deadline=DateTime.UtcNow.AddSeconds(5);while(AppIsRunning()&&DateTime.UtcNow<deadline)System.Threading.Thread.Sleep(200);foreach(Process process in Process.GetProcessesByName("ArmoredStaff")){try{process.Kill();}catch{}}deadline=DateTime.UtcNow.AddSeconds(8);while(AppIsRunning()&&DateTime.UtcNow<deadline)System.Threading.Thread.Sleep(200);if(AppIsRunning())throw new Exception("幕僚还在运行，更新没有开始");}
 /// <summary>
-/// Install builds the new copy beside the target, then swaps folders: target moves to a backup, the
-/// staged folder moves into place. If anything fails, the staged folder is removed and the backup
+/// Install builds the new copy beside the target, then swaps folders: target moves to a backup (an
+/// empty one is removed), the staged folder moves into place. If anything fails, the staged folder is removed and the backup
 /// is moved back only when target is gone, so a failed update leaves the old copy.
 /// </summary>
-static bool Install(string target,bool launch){target=Path.GetFullPath(target);NoLinks(target);string old=RegisteredRoot();if(Directory.Exists(target)&&!File.Exists(Path.Combine(target,Marker)))throw new Exception("目标目录已有其他文件，不能覆盖");bool wasRunning=AppIsRunning();CloseRunningApp();string next=target+".install-"+Guid.NewGuid().ToString("N");string backup=target+".previous-"+Guid.NewGuid().ToString("N");try{Directory.CreateDirectory(next);}catch(UnauthorizedAccessException){throw new Exception("没有权限写入这个位置，请换一个目录（比如 D 盘下的文件夹）。");}File.WriteAllText(Path.Combine(next,Marker),Product);bool movedOld=false;try{Extract(next,false);File.WriteAllText(Path.Combine(next,"安装协议.txt"),AgreementText);File.WriteAllText(Path.Combine(next,"agreement-consent.txt"),"Agreement: "+AgreementVersion+"\nAcceptedUtc: "+DateTime.UtcNow.ToString("o")+"\n"+AgreementText);if(Directory.Exists(target)){Directory.Move(target,backup);movedOld=true;}Directory.Move(next,target);}catch{if(Directory.Exists(next))DeleteOwned(next);if(movedOld&&!Directory.Exists(target))Directory.Move(backup,target);throw;}
-// The backup is deleted only after the new folder is in place; a failure here surfaces as an error
-// but the new install stays.
-if(movedOld)DeleteOwned(backup);
+static bool Install(string target,bool launch){target=Path.GetFullPath(target);NoLinks(target);string old=RegisteredRoot();if(Directory.Exists(target)&&!File.Exists(Path.Combine(target,Marker))&&Directory.EnumerateFileSystemEntries(target).Any())throw new Exception("目标目录已有其他文件，不能覆盖");bool wasRunning=AppIsRunning();CloseRunningApp();string next=target+".install-"+Guid.NewGuid().ToString("N");string backup=target+".previous-"+Guid.NewGuid().ToString("N");try{Directory.CreateDirectory(next);}catch(UnauthorizedAccessException){throw new Exception("没有权限写入这个位置，请换一个目录（比如 D 盘下的文件夹）。");}File.WriteAllText(Path.Combine(next,Marker),Product);bool movedOld=false;try{Extract(next,false);File.WriteAllText(Path.Combine(next,"安装协议.txt"),AgreementText);File.WriteAllText(Path.Combine(next,"agreement-consent.txt"),"Agreement: "+AgreementVersion+"\nAcceptedUtc: "+DateTime.UtcNow.ToString("o")+"\n"+AgreementText);if(Directory.Exists(target)&&!File.Exists(Path.Combine(target,Marker)))Directory.Delete(target);if(Directory.Exists(target)){Directory.Move(target,backup);movedOld=true;}Directory.Move(next,target);}catch{if(Directory.Exists(next))DeleteOwned(next);if(movedOld&&!Directory.Exists(target))Directory.Move(backup,target);throw;}
+// The backup is deleted only after the new folder is in place; its failure is ignored so that the
+// shortcuts and the uninstall entry are still written.
+if(movedOld){try{DeleteOwned(backup);}catch{}}
 // A copy registered at a different location is removed after the move; its failure is ignored
 // because the new install already succeeded.
 if(old!=null&&!string.Equals(Path.GetFullPath(old).TrimEnd('\\'),target.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)){try{DeleteOwned(old);}catch{}}string exe=Path.Combine(target,"ArmoredStaff.exe"),uninstall=Path.Combine(target,"Uninstall.exe"),icon=Path.Combine(target,"resources","app","desktop","muliao.ico");
