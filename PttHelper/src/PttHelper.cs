@@ -9,8 +9,7 @@ class PttHelper {
     static volatile int cont = 0;
 
     static void Main() {
-        
-        ThreadStart ts = () => {
+        new Thread(() => {
             int n;
             string line;
             while ((line = Console.ReadLine()) != null) {
@@ -31,37 +30,34 @@ class PttHelper {
             // Input has ended. The main loop never returns, so the process must be ended
             // explicitly.
             Environment.Exit(0);
-        };
-        (new Thread(ts) { IsBackground = true }).Start();
+        }) { IsBackground = true }.Start();
 
-        {
-            bool wasDown = false;
-            bool contWasDown = false;
-            for (;;) {
-                // The high bit of GetAsyncKeyState is set while the key is held.
-                bool down = (GetAsyncKeyState(brief) & 0x8000) != 0;
-                if (down != wasDown) {
-                    Console.WriteLine(down ? "1" : "0");
-                    Console.Out.Flush();
-                    wasDown = down;
-                }
-                // Read once so the check and the poll use the same key while the reader thread
-                // changes it.
-                int contKey = cont;
-                // A value of 0 disables the second key. It is also ignored when it equals the talk
-                // key.
-                if (contKey >= 1 && contKey != brief) {
-                    bool contDown = (GetAsyncKeyState(contKey) & 0x8000) != 0;
-                    if (contDown && !contWasDown) {
-                        Console.WriteLine("c");
-                        Console.Out.Flush();
-                    }
-                    contWasDown = contDown;
-                } else {
-                    contWasDown = false;
-                }
-                Thread.Sleep(8);
+        bool wasDown = false;
+        bool contWasDown = false;
+        for (;;) {
+            // The high bit of GetAsyncKeyState is set while the key is held.
+            bool down = (GetAsyncKeyState(brief) & 0x8000) != 0;
+            if (down != wasDown) {
+                Console.WriteLine(down ? "1" : "0");
+                Console.Out.Flush();
+                wasDown = down;
             }
+            // Read once so the check and the poll use the same key while the reader thread
+            // changes it.
+            int contKey = cont;
+            // A value of 0 disables the second key. It is also ignored when it equals the talk
+            // key.
+            if (contKey >= 1 && contKey != brief) {
+                bool contDown = (GetAsyncKeyState(contKey) & 0x8000) != 0;
+                if (contDown && !contWasDown) {
+                    Console.WriteLine("c");
+                    Console.Out.Flush();
+                }
+                contWasDown = contDown;
+            } else {
+                contWasDown = false;
+            }
+            Thread.Sleep(8);
         }
     }
 }
